@@ -1,0 +1,283 @@
+using System;
+using System.Data.SQLite;
+using System.Runtime.CompilerServices;
+using Autodesk.AutoCAD.Runtime;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.DatabaseServices;
+
+namespace SLSQLite._18
+{
+    /// <summary>
+    /// AutoCAD creates one instance of this class per document the first time a Lisp function here
+    /// is called in that document, so each drawing gets its own connection and the connection stays
+    /// open between calls.
+    /// </summary>
+    public class SLSQLite
+    {
+        public SQLiteConnection myConnection;
+
+        /// <summary>
+        /// The connection starts without a connection string; every function except DBOpen works on
+        /// it as-is, so ConnState reports it closed until DBOpen succeeds.
+        /// </summary>
+        public SLSQLite()
+        {
+            myConnection = new SQLiteConnection();
+        }
+
+        [LispFunction("SET_LEP_SLSQLite_ABOUT")]
+        public string SET_LEP_SLSQLite_ABOUT(ResultBuffer rbArgs)
+        {
+            return "SLSQLite.18.dll v.1.0.0.1";
+        }
+
+        [LispFunction("SET_LEP_SLSQLite_ConnState")]
+        public string SET_LEP_SLSQLite_ConnState(ResultBuffer rbArgs)
+        {
+            string result;
+            try
+            {
+                // The state goes back as the integer of ConnectionState, so a script sees "0" for
+                // closed and "1" for open, as a string rather than a number.
+                result = ((int)myConnection.State).ToString();
+            }
+            catch (System.Exception)
+            {
+                result = "ConnState error";
+            }
+            return result;
+        }
+
+        [LispFunction("SET_LEP_SLSQLite_GetDBName")]
+        public string SET_LEP_SLSQLite_GetDBName(ResultBuffer rbArgs)
+        {
+            string result;
+            try
+            {
+                result = myConnection.DataSource;
+            }
+            catch (System.Exception)
+            {
+                result = "GetDBName error";
+            }
+            return result;
+        }
+
+        [LispFunction("SET_LEP_SLSQLite_DBClose")]
+        public string SET_LEP_SLSQLite_DBClose(ResultBuffer rbArgs)
+        {
+            string result;
+            try
+            {
+                string text = "";
+                myConnection.Close();
+                text = "Database is closed!";
+                result = text;
+            }
+            catch (System.Exception)
+            {
+                result = "DBClose error";
+            }
+            return result;
+        }
+
+        [LispFunction("SET_LEP_SLSQLite_DBOpen")]
+        public string SET_LEP_SLSQLite_DBOpen(ResultBuffer rbArgs)
+        {
+            string result;
+            try
+            {
+                string text = "";
+                // With no arguments at all the connection is left untouched and an empty string
+                // comes back, not an error message.
+                if (rbArgs != null)
+                {
+                    string connectionString = "";
+                    int num = 0;
+                    TypedValue[] array = (TypedValue[])rbArgs.AsArray();
+                    for (int i = 0; i < array.Length; i = checked(i + 1))
+                    {
+                        TypedValue typedValue = array[i];
+                        // Only string arguments count and only the first one is used; later
+                        // strings are counted but ignored, and non-string arguments are skipped.
+                        // If no string is given the connection string stays empty and Open fails
+                        // into the catch below.
+                        if ((int)typedValue.TypeCode == (int)LispDataType.Text)
+                        {
+                            int num2 = num;
+                            if (num2 == 0)
+                            {
+                                connectionString = typedValue.Value.ToString();
+                            }
+                            num = checked(num + 1);
+                        }
+                    }
+                    // Setting ConnectionString on a connection that is already open throws, so a
+                    // second DBOpen without DBClose returns "DBOpen error".
+                    myConnection.ConnectionString = connectionString;
+                    myConnection.Open();
+                    text = "Database is opened!";
+                }
+                result = text;
+            }
+            catch (System.Exception)
+            {
+                result = "DBOpen error";
+            }
+            return result;
+        }
+
+        [LispFunction("SET_LEP_SLSQLite_Query")]
+        public ResultBuffer SET_LEP_SLSQLite_Query(ResultBuffer rbArgs)
+        {
+            ResultBuffer resultBuffer = new ResultBuffer();
+            checked
+            {
+                ResultBuffer result;
+                try
+                {
+                    string text = "";
+                    if (rbArgs != null)
+                    {
+                        string cmdText = "";
+                        int num2 = 0;
+                        TypedValue[] array = (TypedValue[])rbArgs.AsArray();
+                        for (int i = 0; i < array.Length; i++)
+                        {
+                            TypedValue typedValue = array[i];
+                            if ((int)typedValue.TypeCode == (int)LispDataType.Text)
+                            {
+                                int num = num2;
+                                if (num == 0)
+                                {
+                                    cmdText = typedValue.Value.ToString();
+                                }
+                                num2++;
+                            }
+                        }
+                        // The SQL text is taken from the first string argument the same way as in
+                        // DBOpen; nothing is parameterised, so the script's text runs exactly as
+                        // given.
+                        SQLiteCommand sQLiteCommand = new SQLiteCommand(cmdText, myConnection);
+                        SQLiteDataReader sQLiteDataReader = sQLiteCommand.ExecuteReader();
+                        // The result is a list of rows, each row a list of values, for example ((1
+                        // "a") (2 "b")); with no matching rows it is the empty list, since begin
+                        // and end are added regardless.
+                        resultBuffer.Add(new TypedValue((int)LispDataType.ListBegin));
+                        while (sQLiteDataReader.Read())
+                        {
+                            int num3 = 0;
+                            int fieldCount = sQLiteDataReader.FieldCount;
+                            // This value is read but never used; reading column 0 also means a row
+                            // with no columns would throw here.
+                            text = sQLiteDataReader.GetValue(0).ToString();
+                            resultBuffer.Add(new TypedValue((int)LispDataType.ListBegin));
+                            while (num3 < fieldCount)
+                            {
+                                string dataTypeName = sQLiteDataReader.GetDataTypeName(num3);
+                                // The type name comes from the column's declared type, so an
+                                // expression column with no declared type returns an empty string
+                                // and falls through to text. Declared types not listed here, such
+                                // as VARCHAR or BLOB, add no element, which leaves that row's
+                                // sub-list shorter than the column count.
+                                if ((dataTypeName ?? "") == "TEXT")
+                                {
+                                    resultBuffer.Add(new TypedValue((int)LispDataType.Text, sQLiteDataReader.GetValue(num3).ToString()));
+                                }
+                                else if ((dataTypeName ?? "") == "")
+                                {
+                                    resultBuffer.Add(new TypedValue((int)LispDataType.Text, sQLiteDataReader.GetValue(num3).ToString()));
+                                }
+                                else if ((dataTypeName ?? "") == "INTEGER")
+                                {
+                                    // GetInt32 throws on a NULL or a value outside the int range,
+                                    // such as a 64-bit rowid; that surfaces only if the exception
+                                    // is an SQLiteException, otherwise it escapes to AutoCAD.
+                                    resultBuffer.Add(new TypedValue((int)LispDataType.Int32, sQLiteDataReader.GetInt32(num3)));
+                                }
+                                else if ((dataTypeName ?? "") == "REAL")
+                                {
+                                    resultBuffer.Add(new TypedValue((int)LispDataType.Double, sQLiteDataReader.GetDouble(num3)));
+                                }
+                                else if ((dataTypeName ?? "") == "NUMERIC")
+                                {
+                                    resultBuffer.Add(new TypedValue((int)LispDataType.Double, sQLiteDataReader.GetDouble(num3)));
+                                }
+                                num3++;
+                            }
+                            resultBuffer.Add(new TypedValue((int)LispDataType.ListEnd));
+                        }
+                        // The reader is closed only on success; if an exception is thrown mid-read
+                        // it stays open until collected.
+                        sQLiteDataReader.Close();
+                        resultBuffer.Add(new TypedValue((int)LispDataType.ListEnd));
+                    }
+                    result = resultBuffer;
+                }
+                catch (SQLiteException ex)
+                {
+                    ResultBuffer resultBuffer2 = new ResultBuffer();
+                    resultBuffer2.Add(new TypedValue((int)LispDataType.ListBegin));
+                    resultBuffer2.Add(new TypedValue((int)LispDataType.Text, "Query error"));
+                    // The full exception text, including the stack trace, is returned so the
+                    // script can show or log it.
+                    resultBuffer2.Add(new TypedValue((int)LispDataType.Text, ex.ToString()));
+                    resultBuffer2.Add(new TypedValue((int)LispDataType.ListEnd));
+                    result = resultBuffer2;
+                }
+                return result;
+            }
+        }
+
+        [LispFunction("SET_LEP_SLSQLite_Command")]
+        public ResultBuffer SET_LEP_SLSQLite_Command(ResultBuffer rbArgs)
+        {
+            ResultBuffer resultBuffer = new ResultBuffer();
+            checked
+            {
+                ResultBuffer result;
+                try
+                {
+                    string commandText = "";
+                    if (rbArgs != null)
+                    {
+                        string text = "";
+                        int num2 = 0;
+                        TypedValue[] array = (TypedValue[])rbArgs.AsArray();
+                        for (int i = 0; i < array.Length; i++)
+                        {
+                            TypedValue typedValue = array[i];
+                            if ((int)typedValue.TypeCode == (int)LispDataType.Text)
+                            {
+                                int num = num2;
+                                if (num == 0)
+                                {
+                                    text = typedValue.Value.ToString();
+                                }
+                                num2++;
+                            }
+                        }
+                        SQLiteCommand sQLiteCommand = new SQLiteCommand(text, myConnection);
+                        sQLiteCommand.ExecuteNonQuery();
+                    }
+                    // "Command executed" is also returned when no arguments were passed and
+                    // nothing ran.
+                    resultBuffer.Add(new TypedValue((int)LispDataType.ListBegin));
+                    resultBuffer.Add(new TypedValue((int)LispDataType.Text, "Command executed"));
+                    resultBuffer.Add(new TypedValue((int)LispDataType.ListEnd));
+                    result = resultBuffer;
+                }
+                catch (SQLiteException ex)
+                {
+                    ResultBuffer resultBuffer2 = new ResultBuffer();
+                    resultBuffer2.Add(new TypedValue((int)LispDataType.ListBegin));
+                    resultBuffer2.Add(new TypedValue((int)LispDataType.Text, "Command error"));
+                    resultBuffer2.Add(new TypedValue((int)LispDataType.Text, ex.ToString()));
+                    resultBuffer2.Add(new TypedValue((int)LispDataType.ListEnd));
+                    result = resultBuffer2;
+                }
+                return result;
+            }
+        }
+    }
+}
