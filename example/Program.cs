@@ -41,10 +41,9 @@ namespace SLSQLite._18.Example
                         Console.WriteLine("; error: no function definition: " + call[0]);
                         continue;
                     }
-                    ResultBuffer arguments = null;
+                    ResultBuffer arguments = call.Count > 1 ? new ResultBuffer() : null;
                     foreach (object argument in call.Skip(1))
                     {
-                        arguments = arguments ?? new ResultBuffer();
                         LispDataType type = argument is string ? LispDataType.Text : argument is int ? LispDataType.Int32 : LispDataType.Double;
                         arguments.Add(new TypedValue((int)type, argument));
                     }
