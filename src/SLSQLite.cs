@@ -134,6 +134,7 @@ namespace SLSQLite._18
             checked
             {
                 ResultBuffer result;
+                SQLiteDataReader sQLiteDataReader = null;
                 try
                 {
                     string text = "";
@@ -159,7 +160,7 @@ namespace SLSQLite._18
                         // DBOpen; nothing is parameterised, so the script's text runs exactly as
                         // given.
                         SQLiteCommand sQLiteCommand = new SQLiteCommand(cmdText, myConnection);
-                        SQLiteDataReader sQLiteDataReader = sQLiteCommand.ExecuteReader();
+                        sQLiteDataReader = sQLiteCommand.ExecuteReader();
                         // The result is a list of rows, each row a list of values, for example ((1
                         // "a") (2 "b")); with no matching rows it is the empty list, since begin
                         // and end are added regardless.
@@ -177,9 +178,9 @@ namespace SLSQLite._18
                                 string dataTypeName = sQLiteDataReader.GetDataTypeName(num3);
                                 // The type name comes from the column's declared type, so an
                                 // expression column with no declared type returns an empty string
-                                // and falls through to text. Declared types not listed here, such
-                                // as VARCHAR or BLOB, add no element, which leaves that row's
-                                // sub-list shorter than the column count.
+                                // and falls through to text. A NULL in another column comes back as
+                                // nil, and declared types not listed here, such as VARCHAR or BLOB,
+                                // as text, so each row's sub-list has one element per column.
                                 if ((dataTypeName ?? "") == "TEXT")
                                 {
                                     resultBuffer.Add(new TypedValue((int)LispDataType.Text, sQLiteDataReader.GetValue(num3).ToString()));
@@ -188,12 +189,16 @@ namespace SLSQLite._18
                                 {
                                     resultBuffer.Add(new TypedValue((int)LispDataType.Text, sQLiteDataReader.GetValue(num3).ToString()));
                                 }
+                                else if (sQLiteDataReader.IsDBNull(num3))
+                                {
+                                    resultBuffer.Add(new TypedValue((int)LispDataType.Nil));
+                                }
                                 else if ((dataTypeName ?? "") == "INTEGER")
                                 {
-                                    // GetInt32 throws on a NULL or a value outside the int range,
-                                    // such as a 64-bit rowid; that surfaces only if the exception
-                                    // is an SQLiteException, otherwise it escapes to AutoCAD.
-                                    resultBuffer.Add(new TypedValue((int)LispDataType.Int32, sQLiteDataReader.GetInt32(num3)));
+                                    // A value outside the int range of a Lisp integer, such as a
+                                    // 64-bit rowid, comes back as a real, as AutoLISP reads one.
+                                    long number = sQLiteDataReader.GetInt64(num3);
+                                    resultBuffer.Add(number < int.MinValue || number > int.MaxValue ? new TypedValue((int)LispDataType.Double, (double)number) : new TypedValue((int)LispDataType.Int32, (int)number));
                                 }
                                 else if ((dataTypeName ?? "") == "REAL")
                                 {
@@ -203,19 +208,23 @@ namespace SLSQLite._18
                                 {
                                     resultBuffer.Add(new TypedValue((int)LispDataType.Double, sQLiteDataReader.GetDouble(num3)));
                                 }
+                                else
+                                {
+                                    resultBuffer.Add(new TypedValue((int)LispDataType.Text, sQLiteDataReader.GetValue(num3).ToString()));
+                                }
                                 num3++;
                             }
                             resultBuffer.Add(new TypedValue((int)LispDataType.ListEnd));
                         }
-                        // The reader is closed only on success; if an exception is thrown mid-read
-                        // it stays open until collected.
                         sQLiteDataReader.Close();
                         resultBuffer.Add(new TypedValue((int)LispDataType.ListEnd));
                     }
                     result = resultBuffer;
                 }
-                catch (SQLiteException ex)
+                catch (System.Exception ex)
                 {
+                    // A reader left open mid-read would keep its table locked.
+                    sQLiteDataReader?.Close();
                     ResultBuffer resultBuffer2 = new ResultBuffer();
                     resultBuffer2.Add(new TypedValue((int)LispDataType.ListBegin));
                     resultBuffer2.Add(new TypedValue((int)LispDataType.Text, "Query error"));
@@ -257,8 +266,10 @@ namespace SLSQLite._18
                                 num2++;
                             }
                         }
-                        SQLiteCommand sQLiteCommand = new SQLiteCommand(text, myConnection);
-                        sQLiteCommand.ExecuteNonQuery();
+                        using (SQLiteCommand sQLiteCommand = new SQLiteCommand(text, myConnection))
+                        {
+                            sQLiteCommand.ExecuteNonQuery();
+                        }
                     }
                     // "Command executed" is also returned when no arguments were passed and
                     // nothing ran.
@@ -267,7 +278,7 @@ namespace SLSQLite._18
                     resultBuffer.Add(new TypedValue((int)LispDataType.ListEnd));
                     result = resultBuffer;
                 }
-                catch (SQLiteException ex)
+                catch (System.Exception ex)
                 {
                     ResultBuffer resultBuffer2 = new ResultBuffer();
                     resultBuffer2.Add(new TypedValue((int)LispDataType.ListBegin));

@@ -98,11 +98,12 @@ namespace SLSQLite._18.Tests
         {
             Open();
             plugin.SET_LEP_SLSQLite_Command(Args("CREATE TABLE t (id INTEGER, name TEXT, size REAL, price NUMERIC, note VARCHAR(9))"));
-            plugin.SET_LEP_SLSQLite_Command(Args("INSERT INTO t VALUES (1, 'a', 2.5, 3, 'x'), (2, 'b', 0.5, 4.5, 'y')"));
-            // VARCHAR adds no element; the undeclared expression column comes back as text.
+            plugin.SET_LEP_SLSQLite_Command(Args("INSERT INTO t VALUES (1, 'a', 2.5, 3, 'x'), (NULL, NULL, NULL, NULL, NULL), (5000000000, 'b', 0.5, 4.5, 'y')"));
+            // VARCHAR and the undeclared expression column come back as text, NULL as nil but in
+            // TEXT, and an integer beyond 32 bits as a real.
             Assert.Equal(
-                "( ( Int32:1 Text:a Double:2.5 Double:3 Text:2 ) ( Int32:2 Text:b Double:0.5 Double:4.5 Text:4 ) )",
-                Lisp(plugin.SET_LEP_SLSQLite_Query(Args("SELECT id, name, size, price, note, id * 2 FROM t ORDER BY id"))));
+                "( ( Int32:1 Text:a Double:2.5 Double:3 Text:x Text:2 ) ( Nil: Text: Nil: Nil: Nil: Text: ) ( Double:5000000000 Text:b Double:0.5 Double:4.5 Text:y Text:10000000000 ) )",
+                Lisp(plugin.SET_LEP_SLSQLite_Query(Args("SELECT id, name, size, price, note, id * 2 FROM t ORDER BY rowid"))));
         }
 
         [Fact]
@@ -113,8 +114,10 @@ namespace SLSQLite._18.Tests
         }
 
         [Fact]
-        public void QueryAndCommand_GiveTheirErrorListsOnBadSql()
+        public void QueryAndCommand_GiveTheirErrorListsOnBadSqlOrAClosedConnection()
         {
+            Assert.Equal("Query error", plugin.SET_LEP_SLSQLite_Query(Args("SELECT 1")).AsArray()[1].Value);
+            Assert.Equal("Command error", plugin.SET_LEP_SLSQLite_Command(Args("SELECT 1")).AsArray()[1].Value);
             Open();
             TypedValue[] query = plugin.SET_LEP_SLSQLite_Query(Args("SELECT * FROM missing")).AsArray();
             Assert.Equal("Query error", query[1].Value);

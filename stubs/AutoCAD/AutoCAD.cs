@@ -24,7 +24,8 @@ namespace Autodesk.AutoCAD.Runtime
         Int32,
         Double,
         ListBegin,
-        ListEnd
+        ListEnd,
+        Nil
     }
 }
 
