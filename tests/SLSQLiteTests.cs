@@ -99,8 +99,8 @@ namespace SLSQLite._18.Tests
             Open();
             plugin.SET_LEP_SLSQLite_Command(Args("CREATE TABLE t (id INTEGER, name TEXT, size REAL, price NUMERIC, note VARCHAR(9))"));
             plugin.SET_LEP_SLSQLite_Command(Args("INSERT INTO t VALUES (1, 'a', 2.5, 3, 'x'), (NULL, NULL, NULL, NULL, NULL), (5000000000, 'b', 0.5, 4.5, 'y')"));
-            // VARCHAR and the undeclared expression column come back as text, NULL as nil but in
-            // TEXT, and an integer beyond 32 bits as a real.
+            // VARCHAR and the undeclared expression column come back as text, NULL as nil except in
+            // TEXT and undeclared columns, and an integer beyond 32 bits as a real.
             Assert.Equal(
                 "( ( Int32:1 Text:a Double:2.5 Double:3 Text:x Text:2 ) ( Nil: Text: Nil: Nil: Nil: Text: ) ( Double:5000000000 Text:b Double:0.5 Double:4.5 Text:y Text:10000000000 ) )",
                 Lisp(plugin.SET_LEP_SLSQLite_Query(Args("SELECT id, name, size, price, note, id * 2 FROM t ORDER BY rowid"))));
