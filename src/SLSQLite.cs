@@ -1,8 +1,6 @@
 using System;
 using System.Data.SQLite;
-using System.Runtime.CompilerServices;
 using Autodesk.AutoCAD.Runtime;
-using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.DatabaseServices;
 
 namespace SLSQLite._18

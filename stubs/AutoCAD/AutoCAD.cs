@@ -65,11 +65,3 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 }
-
-namespace Autodesk.AutoCAD.EditorInput
-{
-    /// <summary>Holds the namespace that the plug-in imports; nothing of it is called.</summary>
-    internal static class Namespace
-    {
-    }
-}
