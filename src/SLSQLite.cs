@@ -92,22 +92,22 @@ namespace SLSQLite._18
                 {
                     string connectionString = "";
                     int num = 0;
-                    TypedValue[] array = (TypedValue[])rbArgs.AsArray();
-                    for (int i = 0; i < array.Length; i = checked(i + 1))
+                    TypedValue[] array = rbArgs.AsArray();
+                    for (int i = 0; i < array.Length; i++)
                     {
                         TypedValue typedValue = array[i];
                         // Only string arguments count and only the first one is used; later
                         // strings are counted but ignored, and non-string arguments are skipped.
                         // If no string is given the connection string stays empty and Open fails
                         // into the catch below.
-                        if ((int)typedValue.TypeCode == (int)LispDataType.Text)
+                        if (typedValue.TypeCode == (int)LispDataType.Text)
                         {
                             int num2 = num;
                             if (num2 == 0)
                             {
                                 connectionString = typedValue.Value.ToString();
                             }
-                            num = checked(num + 1);
+                            num++;
                         }
                     }
                     // Setting ConnectionString on a connection that is already open throws, so a
@@ -129,164 +129,158 @@ namespace SLSQLite._18
         public ResultBuffer SET_LEP_SLSQLite_Query(ResultBuffer rbArgs)
         {
             ResultBuffer resultBuffer = new ResultBuffer();
-            checked
+            ResultBuffer result;
+            SQLiteDataReader sQLiteDataReader = null;
+            try
             {
-                ResultBuffer result;
-                SQLiteDataReader sQLiteDataReader = null;
-                try
+                string text = "";
+                if (rbArgs != null)
                 {
-                    string text = "";
-                    if (rbArgs != null)
+                    string cmdText = "";
+                    int num2 = 0;
+                    TypedValue[] array = rbArgs.AsArray();
+                    for (int i = 0; i < array.Length; i++)
                     {
-                        string cmdText = "";
-                        int num2 = 0;
-                        TypedValue[] array = (TypedValue[])rbArgs.AsArray();
-                        for (int i = 0; i < array.Length; i++)
+                        TypedValue typedValue = array[i];
+                        if (typedValue.TypeCode == (int)LispDataType.Text)
                         {
-                            TypedValue typedValue = array[i];
-                            if ((int)typedValue.TypeCode == (int)LispDataType.Text)
+                            int num = num2;
+                            if (num == 0)
                             {
-                                int num = num2;
-                                if (num == 0)
-                                {
-                                    cmdText = typedValue.Value.ToString();
-                                }
-                                num2++;
+                                cmdText = typedValue.Value.ToString();
                             }
+                            num2++;
                         }
-                        // The SQL text is taken from the first string argument the same way as in
-                        // DBOpen; nothing is parameterised, so the script's text runs exactly as
-                        // given.
-                        SQLiteCommand sQLiteCommand = new SQLiteCommand(cmdText, myConnection);
-                        sQLiteDataReader = sQLiteCommand.ExecuteReader();
-                        // The result is a list of rows, each row a list of values, for example ((1
-                        // "a") (2 "b")); with no matching rows it is the empty list, since begin
-                        // and end are added regardless.
+                    }
+                    // The SQL text is taken from the first string argument the same way as in
+                    // DBOpen; nothing is parameterised, so the script's text runs exactly as
+                    // given.
+                    SQLiteCommand sQLiteCommand = new SQLiteCommand(cmdText, myConnection);
+                    sQLiteDataReader = sQLiteCommand.ExecuteReader();
+                    // The result is a list of rows, each row a list of values, for example ((1
+                    // "a") (2 "b")); with no matching rows it is the empty list, since begin
+                    // and end are added regardless.
+                    resultBuffer.Add(new TypedValue((int)LispDataType.ListBegin));
+                    while (sQLiteDataReader.Read())
+                    {
+                        int num3 = 0;
+                        int fieldCount = sQLiteDataReader.FieldCount;
+                        // This value is read but never used; reading column 0 also means a row
+                        // with no columns would throw here.
+                        text = sQLiteDataReader.GetValue(0).ToString();
                         resultBuffer.Add(new TypedValue((int)LispDataType.ListBegin));
-                        while (sQLiteDataReader.Read())
+                        while (num3 < fieldCount)
                         {
-                            int num3 = 0;
-                            int fieldCount = sQLiteDataReader.FieldCount;
-                            // This value is read but never used; reading column 0 also means a row
-                            // with no columns would throw here.
-                            text = sQLiteDataReader.GetValue(0).ToString();
-                            resultBuffer.Add(new TypedValue((int)LispDataType.ListBegin));
-                            while (num3 < fieldCount)
+                            string dataTypeName = sQLiteDataReader.GetDataTypeName(num3);
+                            // The type name comes from the column's declared type, so an
+                            // expression column with no declared type returns an empty string
+                            // and falls through to text. A NULL in another column comes back as
+                            // nil, and declared types not listed here, such as VARCHAR or BLOB,
+                            // as text, so each row's sub-list has one element per column.
+                            if ((dataTypeName ?? "") == "TEXT")
                             {
-                                string dataTypeName = sQLiteDataReader.GetDataTypeName(num3);
-                                // The type name comes from the column's declared type, so an
-                                // expression column with no declared type returns an empty string
-                                // and falls through to text. A NULL in another column comes back as
-                                // nil, and declared types not listed here, such as VARCHAR or BLOB,
-                                // as text, so each row's sub-list has one element per column.
-                                if ((dataTypeName ?? "") == "TEXT")
-                                {
-                                    resultBuffer.Add(new TypedValue((int)LispDataType.Text, sQLiteDataReader.GetValue(num3).ToString()));
-                                }
-                                else if ((dataTypeName ?? "") == "")
-                                {
-                                    resultBuffer.Add(new TypedValue((int)LispDataType.Text, sQLiteDataReader.GetValue(num3).ToString()));
-                                }
-                                else if (sQLiteDataReader.IsDBNull(num3))
-                                {
-                                    resultBuffer.Add(new TypedValue((int)LispDataType.Nil));
-                                }
-                                else if ((dataTypeName ?? "") == "INTEGER")
-                                {
-                                    // A value outside the int range of a Lisp integer, such as a
-                                    // 64-bit rowid, comes back as a real, as AutoLISP reads one.
-                                    long number = sQLiteDataReader.GetInt64(num3);
-                                    resultBuffer.Add(number < int.MinValue || number > int.MaxValue ? new TypedValue((int)LispDataType.Double, (double)number) : new TypedValue((int)LispDataType.Int32, (int)number));
-                                }
-                                else if ((dataTypeName ?? "") == "REAL")
-                                {
-                                    resultBuffer.Add(new TypedValue((int)LispDataType.Double, sQLiteDataReader.GetDouble(num3)));
-                                }
-                                else if ((dataTypeName ?? "") == "NUMERIC")
-                                {
-                                    resultBuffer.Add(new TypedValue((int)LispDataType.Double, sQLiteDataReader.GetDouble(num3)));
-                                }
-                                else
-                                {
-                                    resultBuffer.Add(new TypedValue((int)LispDataType.Text, sQLiteDataReader.GetValue(num3).ToString()));
-                                }
-                                num3++;
+                                resultBuffer.Add(new TypedValue((int)LispDataType.Text, sQLiteDataReader.GetValue(num3).ToString()));
                             }
-                            resultBuffer.Add(new TypedValue((int)LispDataType.ListEnd));
+                            else if ((dataTypeName ?? "") == "")
+                            {
+                                resultBuffer.Add(new TypedValue((int)LispDataType.Text, sQLiteDataReader.GetValue(num3).ToString()));
+                            }
+                            else if (sQLiteDataReader.IsDBNull(num3))
+                            {
+                                resultBuffer.Add(new TypedValue((int)LispDataType.Nil));
+                            }
+                            else if ((dataTypeName ?? "") == "INTEGER")
+                            {
+                                // A value outside the int range of a Lisp integer, such as a
+                                // 64-bit rowid, comes back as a real, as AutoLISP reads one.
+                                long number = sQLiteDataReader.GetInt64(num3);
+                                resultBuffer.Add(number < int.MinValue || number > int.MaxValue ? new TypedValue((int)LispDataType.Double, (double)number) : new TypedValue((int)LispDataType.Int32, (int)number));
+                            }
+                            else if ((dataTypeName ?? "") == "REAL")
+                            {
+                                resultBuffer.Add(new TypedValue((int)LispDataType.Double, sQLiteDataReader.GetDouble(num3)));
+                            }
+                            else if ((dataTypeName ?? "") == "NUMERIC")
+                            {
+                                resultBuffer.Add(new TypedValue((int)LispDataType.Double, sQLiteDataReader.GetDouble(num3)));
+                            }
+                            else
+                            {
+                                resultBuffer.Add(new TypedValue((int)LispDataType.Text, sQLiteDataReader.GetValue(num3).ToString()));
+                            }
+                            num3++;
                         }
-                        sQLiteDataReader.Close();
                         resultBuffer.Add(new TypedValue((int)LispDataType.ListEnd));
                     }
-                    result = resultBuffer;
+                    sQLiteDataReader.Close();
+                    resultBuffer.Add(new TypedValue((int)LispDataType.ListEnd));
                 }
-                catch (System.Exception ex)
-                {
-                    // A reader left open mid-read would keep its table locked.
-                    sQLiteDataReader?.Close();
-                    ResultBuffer resultBuffer2 = new ResultBuffer();
-                    resultBuffer2.Add(new TypedValue((int)LispDataType.ListBegin));
-                    resultBuffer2.Add(new TypedValue((int)LispDataType.Text, "Query error"));
-                    // The full exception text, including the stack trace, is returned so the
-                    // script can show or log it.
-                    resultBuffer2.Add(new TypedValue((int)LispDataType.Text, ex.ToString()));
-                    resultBuffer2.Add(new TypedValue((int)LispDataType.ListEnd));
-                    result = resultBuffer2;
-                }
-                return result;
+                result = resultBuffer;
             }
+            catch (System.Exception ex)
+            {
+                // A reader left open mid-read would keep its table locked.
+                sQLiteDataReader?.Close();
+                ResultBuffer resultBuffer2 = new ResultBuffer();
+                resultBuffer2.Add(new TypedValue((int)LispDataType.ListBegin));
+                resultBuffer2.Add(new TypedValue((int)LispDataType.Text, "Query error"));
+                // The full exception text, including the stack trace, is returned so the
+                // script can show or log it.
+                resultBuffer2.Add(new TypedValue((int)LispDataType.Text, ex.ToString()));
+                resultBuffer2.Add(new TypedValue((int)LispDataType.ListEnd));
+                result = resultBuffer2;
+            }
+            return result;
         }
 
         [LispFunction("SET_LEP_SLSQLite_Command")]
         public ResultBuffer SET_LEP_SLSQLite_Command(ResultBuffer rbArgs)
         {
             ResultBuffer resultBuffer = new ResultBuffer();
-            checked
+            ResultBuffer result;
+            try
             {
-                ResultBuffer result;
-                try
+                string commandText = "";
+                if (rbArgs != null)
                 {
-                    string commandText = "";
-                    if (rbArgs != null)
+                    string text = "";
+                    int num2 = 0;
+                    TypedValue[] array = rbArgs.AsArray();
+                    for (int i = 0; i < array.Length; i++)
                     {
-                        string text = "";
-                        int num2 = 0;
-                        TypedValue[] array = (TypedValue[])rbArgs.AsArray();
-                        for (int i = 0; i < array.Length; i++)
+                        TypedValue typedValue = array[i];
+                        if (typedValue.TypeCode == (int)LispDataType.Text)
                         {
-                            TypedValue typedValue = array[i];
-                            if ((int)typedValue.TypeCode == (int)LispDataType.Text)
+                            int num = num2;
+                            if (num == 0)
                             {
-                                int num = num2;
-                                if (num == 0)
-                                {
-                                    text = typedValue.Value.ToString();
-                                }
-                                num2++;
+                                text = typedValue.Value.ToString();
                             }
-                        }
-                        using (SQLiteCommand sQLiteCommand = new SQLiteCommand(text, myConnection))
-                        {
-                            sQLiteCommand.ExecuteNonQuery();
+                            num2++;
                         }
                     }
-                    // "Command executed" is also returned when no arguments were passed and
-                    // nothing ran.
-                    resultBuffer.Add(new TypedValue((int)LispDataType.ListBegin));
-                    resultBuffer.Add(new TypedValue((int)LispDataType.Text, "Command executed"));
-                    resultBuffer.Add(new TypedValue((int)LispDataType.ListEnd));
-                    result = resultBuffer;
+                    using (SQLiteCommand sQLiteCommand = new SQLiteCommand(text, myConnection))
+                    {
+                        sQLiteCommand.ExecuteNonQuery();
+                    }
                 }
-                catch (System.Exception ex)
-                {
-                    ResultBuffer resultBuffer2 = new ResultBuffer();
-                    resultBuffer2.Add(new TypedValue((int)LispDataType.ListBegin));
-                    resultBuffer2.Add(new TypedValue((int)LispDataType.Text, "Command error"));
-                    resultBuffer2.Add(new TypedValue((int)LispDataType.Text, ex.ToString()));
-                    resultBuffer2.Add(new TypedValue((int)LispDataType.ListEnd));
-                    result = resultBuffer2;
-                }
-                return result;
+                // "Command executed" is also returned when no arguments were passed and
+                // nothing ran.
+                resultBuffer.Add(new TypedValue((int)LispDataType.ListBegin));
+                resultBuffer.Add(new TypedValue((int)LispDataType.Text, "Command executed"));
+                resultBuffer.Add(new TypedValue((int)LispDataType.ListEnd));
+                result = resultBuffer;
             }
+            catch (System.Exception ex)
+            {
+                ResultBuffer resultBuffer2 = new ResultBuffer();
+                resultBuffer2.Add(new TypedValue((int)LispDataType.ListBegin));
+                resultBuffer2.Add(new TypedValue((int)LispDataType.Text, "Command error"));
+                resultBuffer2.Add(new TypedValue((int)LispDataType.Text, ex.ToString()));
+                resultBuffer2.Add(new TypedValue((int)LispDataType.ListEnd));
+                result = resultBuffer2;
+            }
+            return result;
         }
     }
 }
