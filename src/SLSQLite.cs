@@ -67,10 +67,8 @@ namespace SLSQLite._18
             string result;
             try
             {
-                string text = "";
                 myConnection.Close();
-                text = "Database is closed!";
-                result = text;
+                result = "Database is closed!";
             }
             catch (System.Exception)
             {
@@ -102,8 +100,7 @@ namespace SLSQLite._18
                         // into the catch below.
                         if (typedValue.TypeCode == (int)LispDataType.Text)
                         {
-                            int num2 = num;
-                            if (num2 == 0)
+                            if (num == 0)
                             {
                                 connectionString = typedValue.Value.ToString();
                             }
@@ -144,8 +141,7 @@ namespace SLSQLite._18
                         TypedValue typedValue = array[i];
                         if (typedValue.TypeCode == (int)LispDataType.Text)
                         {
-                            int num = num2;
-                            if (num == 0)
+                            if (num2 == 0)
                             {
                                 cmdText = typedValue.Value.ToString();
                             }
@@ -240,7 +236,6 @@ namespace SLSQLite._18
             ResultBuffer result;
             try
             {
-                string commandText = "";
                 if (rbArgs != null)
                 {
                     string text = "";
@@ -251,8 +246,7 @@ namespace SLSQLite._18
                         TypedValue typedValue = array[i];
                         if (typedValue.TypeCode == (int)LispDataType.Text)
                         {
-                            int num = num2;
-                            if (num == 0)
+                            if (num2 == 0)
                             {
                                 text = typedValue.Value.ToString();
                             }
