@@ -89,22 +89,22 @@ namespace SLSQLite._18
                 if (rbArgs != null)
                 {
                     string connectionString = "";
-                    int num = 0;
-                    TypedValue[] array = rbArgs.AsArray();
-                    for (int i = 0; i < array.Length; i++)
+                    int stringCount = 0;
+                    TypedValue[] arguments = rbArgs.AsArray();
+                    for (int i = 0; i < arguments.Length; i++)
                     {
-                        TypedValue typedValue = array[i];
+                        TypedValue typedValue = arguments[i];
                         // Only string arguments count and only the first one is used; later
                         // strings are counted but ignored, and non-string arguments are skipped.
                         // If no string is given the connection string stays empty and Open fails
                         // into the catch below.
                         if (typedValue.TypeCode == (int)LispDataType.Text)
                         {
-                            if (num == 0)
+                            if (stringCount == 0)
                             {
                                 connectionString = typedValue.Value.ToString();
                             }
-                            num++;
+                            stringCount++;
                         }
                     }
                     // Setting ConnectionString on a connection that is already open throws, so a
@@ -127,47 +127,47 @@ namespace SLSQLite._18
         {
             ResultBuffer resultBuffer = new ResultBuffer();
             ResultBuffer result;
-            SQLiteDataReader sQLiteDataReader = null;
+            SQLiteDataReader reader = null;
             try
             {
                 string text = "";
                 if (rbArgs != null)
                 {
                     string cmdText = "";
-                    int num2 = 0;
-                    TypedValue[] array = rbArgs.AsArray();
-                    for (int i = 0; i < array.Length; i++)
+                    int stringCount = 0;
+                    TypedValue[] arguments = rbArgs.AsArray();
+                    for (int i = 0; i < arguments.Length; i++)
                     {
-                        TypedValue typedValue = array[i];
+                        TypedValue typedValue = arguments[i];
                         if (typedValue.TypeCode == (int)LispDataType.Text)
                         {
-                            if (num2 == 0)
+                            if (stringCount == 0)
                             {
                                 cmdText = typedValue.Value.ToString();
                             }
-                            num2++;
+                            stringCount++;
                         }
                     }
                     // The SQL text is taken from the first string argument the same way as in
                     // DBOpen; nothing is parameterised, so the script's text runs exactly as
                     // given.
-                    SQLiteCommand sQLiteCommand = new SQLiteCommand(cmdText, myConnection);
-                    sQLiteDataReader = sQLiteCommand.ExecuteReader();
+                    SQLiteCommand command = new SQLiteCommand(cmdText, myConnection);
+                    reader = command.ExecuteReader();
                     // The result is a list of rows, each row a list of values, for example ((1
                     // "a") (2 "b")); with no matching rows it is the empty list, since begin
                     // and end are added regardless.
                     resultBuffer.Add(new TypedValue((int)LispDataType.ListBegin));
-                    while (sQLiteDataReader.Read())
+                    while (reader.Read())
                     {
-                        int num3 = 0;
-                        int fieldCount = sQLiteDataReader.FieldCount;
+                        int column = 0;
+                        int fieldCount = reader.FieldCount;
                         // This value is read but never used; reading column 0 also means a row
                         // with no columns would throw here.
-                        text = sQLiteDataReader.GetValue(0).ToString();
+                        text = reader.GetValue(0).ToString();
                         resultBuffer.Add(new TypedValue((int)LispDataType.ListBegin));
-                        while (num3 < fieldCount)
+                        while (column < fieldCount)
                         {
-                            string dataTypeName = sQLiteDataReader.GetDataTypeName(num3);
+                            string dataTypeName = reader.GetDataTypeName(column);
                             // The type name comes from the column's declared type, so an
                             // expression column with no declared type returns an empty string
                             // and falls through to text. A NULL in another column comes back as
@@ -175,13 +175,13 @@ namespace SLSQLite._18
                             // as text, so each row's sub-list has one element per column.
                             if ((dataTypeName ?? "") == "TEXT")
                             {
-                                resultBuffer.Add(new TypedValue((int)LispDataType.Text, sQLiteDataReader.GetValue(num3).ToString()));
+                                resultBuffer.Add(new TypedValue((int)LispDataType.Text, reader.GetValue(column).ToString()));
                             }
                             else if ((dataTypeName ?? "") == "")
                             {
-                                resultBuffer.Add(new TypedValue((int)LispDataType.Text, sQLiteDataReader.GetValue(num3).ToString()));
+                                resultBuffer.Add(new TypedValue((int)LispDataType.Text, reader.GetValue(column).ToString()));
                             }
-                            else if (sQLiteDataReader.IsDBNull(num3))
+                            else if (reader.IsDBNull(column))
                             {
                                 resultBuffer.Add(new TypedValue((int)LispDataType.Nil));
                             }
@@ -189,26 +189,26 @@ namespace SLSQLite._18
                             {
                                 // A value outside the int range of a Lisp integer, such as a
                                 // 64-bit rowid, comes back as a real, as AutoLISP reads one.
-                                long number = sQLiteDataReader.GetInt64(num3);
+                                long number = reader.GetInt64(column);
                                 resultBuffer.Add(number < int.MinValue || number > int.MaxValue ? new TypedValue((int)LispDataType.Double, (double)number) : new TypedValue((int)LispDataType.Int32, (int)number));
                             }
                             else if ((dataTypeName ?? "") == "REAL")
                             {
-                                resultBuffer.Add(new TypedValue((int)LispDataType.Double, sQLiteDataReader.GetDouble(num3)));
+                                resultBuffer.Add(new TypedValue((int)LispDataType.Double, reader.GetDouble(column)));
                             }
                             else if ((dataTypeName ?? "") == "NUMERIC")
                             {
-                                resultBuffer.Add(new TypedValue((int)LispDataType.Double, sQLiteDataReader.GetDouble(num3)));
+                                resultBuffer.Add(new TypedValue((int)LispDataType.Double, reader.GetDouble(column)));
                             }
                             else
                             {
-                                resultBuffer.Add(new TypedValue((int)LispDataType.Text, sQLiteDataReader.GetValue(num3).ToString()));
+                                resultBuffer.Add(new TypedValue((int)LispDataType.Text, reader.GetValue(column).ToString()));
                             }
-                            num3++;
+                            column++;
                         }
                         resultBuffer.Add(new TypedValue((int)LispDataType.ListEnd));
                     }
-                    sQLiteDataReader.Close();
+                    reader.Close();
                     resultBuffer.Add(new TypedValue((int)LispDataType.ListEnd));
                 }
                 result = resultBuffer;
@@ -216,15 +216,15 @@ namespace SLSQLite._18
             catch (System.Exception ex)
             {
                 // A reader left open mid-read would keep its table locked.
-                sQLiteDataReader?.Close();
-                ResultBuffer resultBuffer2 = new ResultBuffer();
-                resultBuffer2.Add(new TypedValue((int)LispDataType.ListBegin));
-                resultBuffer2.Add(new TypedValue((int)LispDataType.Text, "Query error"));
+                reader?.Close();
+                ResultBuffer errorBuffer = new ResultBuffer();
+                errorBuffer.Add(new TypedValue((int)LispDataType.ListBegin));
+                errorBuffer.Add(new TypedValue((int)LispDataType.Text, "Query error"));
                 // The full exception text, including the stack trace, is returned so the
                 // script can show or log it.
-                resultBuffer2.Add(new TypedValue((int)LispDataType.Text, ex.ToString()));
-                resultBuffer2.Add(new TypedValue((int)LispDataType.ListEnd));
-                result = resultBuffer2;
+                errorBuffer.Add(new TypedValue((int)LispDataType.Text, ex.ToString()));
+                errorBuffer.Add(new TypedValue((int)LispDataType.ListEnd));
+                result = errorBuffer;
             }
             return result;
         }
@@ -238,24 +238,24 @@ namespace SLSQLite._18
             {
                 if (rbArgs != null)
                 {
-                    string text = "";
-                    int num2 = 0;
-                    TypedValue[] array = rbArgs.AsArray();
-                    for (int i = 0; i < array.Length; i++)
+                    string cmdText = "";
+                    int stringCount = 0;
+                    TypedValue[] arguments = rbArgs.AsArray();
+                    for (int i = 0; i < arguments.Length; i++)
                     {
-                        TypedValue typedValue = array[i];
+                        TypedValue typedValue = arguments[i];
                         if (typedValue.TypeCode == (int)LispDataType.Text)
                         {
-                            if (num2 == 0)
+                            if (stringCount == 0)
                             {
-                                text = typedValue.Value.ToString();
+                                cmdText = typedValue.Value.ToString();
                             }
-                            num2++;
+                            stringCount++;
                         }
                     }
-                    using (SQLiteCommand sQLiteCommand = new SQLiteCommand(text, myConnection))
+                    using (SQLiteCommand command = new SQLiteCommand(cmdText, myConnection))
                     {
-                        sQLiteCommand.ExecuteNonQuery();
+                        command.ExecuteNonQuery();
                     }
                 }
                 // "Command executed" is also returned when no arguments were passed and
@@ -267,12 +267,12 @@ namespace SLSQLite._18
             }
             catch (System.Exception ex)
             {
-                ResultBuffer resultBuffer2 = new ResultBuffer();
-                resultBuffer2.Add(new TypedValue((int)LispDataType.ListBegin));
-                resultBuffer2.Add(new TypedValue((int)LispDataType.Text, "Command error"));
-                resultBuffer2.Add(new TypedValue((int)LispDataType.Text, ex.ToString()));
-                resultBuffer2.Add(new TypedValue((int)LispDataType.ListEnd));
-                result = resultBuffer2;
+                ResultBuffer errorBuffer = new ResultBuffer();
+                errorBuffer.Add(new TypedValue((int)LispDataType.ListBegin));
+                errorBuffer.Add(new TypedValue((int)LispDataType.Text, "Command error"));
+                errorBuffer.Add(new TypedValue((int)LispDataType.Text, ex.ToString()));
+                errorBuffer.Add(new TypedValue((int)LispDataType.ListEnd));
+                result = errorBuffer;
             }
             return result;
         }
